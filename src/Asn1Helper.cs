@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
+using SignerInfo = System.Security.Cryptography.Pkcs.SignerInfo;
 
 namespace CryptoProvider.CryptoAPI
 {

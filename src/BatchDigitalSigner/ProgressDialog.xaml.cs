@@ -1,5 +1,5 @@
-using Welletec.Pilot.SDK;
-using Welletec.Pilot.Theme.Controls;
+using Ascon.Pilot.SDK;
+using Ascon.Pilot.Theme.Controls;
 using System.ComponentModel;
 using System.Threading;
 

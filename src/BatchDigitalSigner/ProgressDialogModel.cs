@@ -1,7 +1,7 @@
-using Welletec.Pilot.SDK;
-using Welletec.Pilot.SDK.Controls3.Commands;
-using Welletec.Pilot.SDK.Extensions2;
-using Welletec.Pilot.Theme.Tools;
+using Ascon.Pilot.SDK;
+using Ascon.Pilot.SDK.Controls3.Commands;
+using Ascon.Pilot.SDK.Extensions2;
+using Ascon.Pilot.Theme.Tools;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

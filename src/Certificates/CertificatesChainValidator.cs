@@ -8,9 +8,10 @@ namespace CryptoProvider.CryptoAPI.Certificates
     {
         /// <summary>
         /// Throws on failure: the result itself is not checked, so a chain that does not build to a
-        /// trusted root shows up as an exception from Validate. Revocation is not checked.
+        /// trusted root shows up as an exception from Validate. Returns true with an empty message
+        /// when the chain validates. Revocation is not checked.
         /// </summary>
-        public static void ValidateCertificateChain(IList<X509Certificate> chain)
+        public static bool ValidateCertificateChain(IList<X509Certificate> chain, out string message)
         {
             var trustRoots = TrustedRootsProvider.GetTrustedRoots();
             var certPath = new PkixCertPath(chain);
@@ -20,6 +21,8 @@ namespace CryptoProvider.CryptoAPI.Certificates
             var validator = new PkixCertPathValidator();
 
             PkixCertPathValidatorResult result = validator.Validate(certPath, parameters);
+            message = string.Empty;
+            return true;
         }
     }
 }

@@ -52,5 +52,101 @@ namespace CryptoProvider.CryptoAPI.Properties {
                 return ResourceManager.GetString("UnknownDateTime", resourceCulture);
             }
         }
+        
+        internal static string PartialChainCertificateMessage {
+            get {
+                return ResourceManager.GetString("PartialChainCertificateMessage", resourceCulture);
+            }
+        }
+        
+        internal static string UntrustedRootCertificateMessage {
+            get {
+                return ResourceManager.GetString("UntrustedRootCertificateMessage", resourceCulture);
+            }
+        }
+        
+        internal static string NotTimeValidCertificateMessage {
+            get {
+                return ResourceManager.GetString("NotTimeValidCertificateMessage", resourceCulture);
+            }
+        }
+        
+        internal static string CertificateValidationErrorMessage {
+            get {
+                return ResourceManager.GetString("CertificateValidationErrorMessage", resourceCulture);
+            }
+        }
+        
+        internal static string TimeStampCertificateValidationErrorMessage {
+            get {
+                return ResourceManager.GetString("TimeStampCertificateValidationErrorMessage", resourceCulture);
+            }
+        }
+        
+        internal static string Sign {
+            get {
+                return ResourceManager.GetString("Sign", resourceCulture);
+            }
+        }
+        
+        internal static string VerifySignatures {
+            get {
+                return ResourceManager.GetString("VerifySignatures", resourceCulture);
+            }
+        }
+        
+        internal static string VerifySignature {
+            get {
+                return ResourceManager.GetString("VerifySignature", resourceCulture);
+            }
+        }
+        
+        internal static string MoreFilesInfo {
+            get {
+                return ResourceManager.GetString("MoreFilesInfo", resourceCulture);
+            }
+        }
+        
+        internal static string SignatureDeletedTitle {
+            get {
+                return ResourceManager.GetString("SignatureDeletedTitle", resourceCulture);
+            }
+        }
+        
+        internal static string SignaturesDeletedTitle {
+            get {
+                return ResourceManager.GetString("SignaturesDeletedTitle", resourceCulture);
+            }
+        }
+        
+        internal static string SignatureDeletedInfo {
+            get {
+                return ResourceManager.GetString("SignatureDeletedInfo", resourceCulture);
+            }
+        }
+        
+        internal static string SignaturesDeletedInfo {
+            get {
+                return ResourceManager.GetString("SignaturesDeletedInfo", resourceCulture);
+            }
+        }
+        
+        internal static string SelectSignedFileTitle {
+            get {
+                return ResourceManager.GetString("SelectSignedFileTitle", resourceCulture);
+            }
+        }
+        
+        internal static string SelectSignatureFilesTitle {
+            get {
+                return ResourceManager.GetString("SelectSignatureFilesTitle", resourceCulture);
+            }
+        }
+        
+        internal static string OnlyPilotStorageFilesAllowed {
+            get {
+                return ResourceManager.GetString("OnlyPilotStorageFilesAllowed", resourceCulture);
+            }
+        }
     }
 }

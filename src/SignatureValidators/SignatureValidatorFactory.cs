@@ -6,9 +6,9 @@ namespace CryptoProvider.CryptoAPI.SignatureValidators
 	{
 		public static SignatureValidator GetValidator(CadesType cadesType, byte[] signatureData, byte[] documentData)
 		{
-			// Relies on CadesType ordering: CAdES_T and every later level carry a time stamp and
+			// Relies on CadesType ordering: CadesT and every later level carry a time stamp and
 			// take the stricter validator.
-			return cadesType >= CadesType.CAdES_T ? 
+			return cadesType >= CadesType.CadesT ? 
 				new TimeStampSignatureValidator(signatureData, documentData) : 
 				new DefaultSignatureValidator(signatureData, documentData);
 		}

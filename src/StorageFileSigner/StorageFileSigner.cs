@@ -1,7 +1,6 @@
-using CryptoProvider.CryptoAPI.Common.Properties;
+using CryptoProvider.CryptoAPI.Properties;
 using CryptoProvider.CryptoAPI.StorageFileSigner.Dialogs;
 using Ascon.Pilot.SDK;
-using Ascon.Pilot.SDK.Controls.Tools;
 using Ascon.Pilot.SDK.Menu;
 using Ascon.Pilot.Theme.Tools;
 using Microsoft.Win32;
@@ -13,6 +12,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using IDataObject = Ascon.Pilot.SDK.IDataObject;
 
 namespace CryptoProvider.CryptoAPI.StorageFileSigner
 {

@@ -1,6 +1,5 @@
 using Ascon.Pilot.SDK;
 using Ascon.Pilot.SDK.Controls3;
-using Ascon.Pilot.SDK.Signature;
 
 namespace CryptoProvider.CryptoAPI.StorageFileSigner.Dialogs
 {
@@ -76,9 +75,9 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Dialogs
                     return string.Empty;
                 }
 
-                // Types at or above X-Long-Trusted carry a time stamp, so the date gets the "TS"
+                // Types at or above CAdES-T carry a time stamp, so the date gets the "TS"
                 // suffix.
-                return ProcessedSignatureData.CadesType >= CadesType.Cades_X_Long_Trusted ? $"{ProcessedSignatureData.SignDate} {TS_POSTFIX}" : ProcessedSignatureData.SignDate;
+                return ProcessedSignatureData.CadesType >= CadesType.CadesT ? $"{ProcessedSignatureData.SignDate} {TS_POSTFIX}" : ProcessedSignatureData.SignDate;
             }
         }
 

@@ -125,5 +125,11 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Dialogs
         {
             CloseView(true);
         }
+
+        private void CloseView(bool dialogResult)
+        {
+            // The view is shown modeless, so the result is not handed back as DialogResult.
+            _signatureVerificationView?.Close();
+        }
     }
 }
