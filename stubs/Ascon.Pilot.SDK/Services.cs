@@ -79,6 +79,8 @@ namespace Ascon.Pilot.SDK
 
         IObjectBuilder Edit(IDataObject obj);
 
+        IObjectBuilder EditById(Guid objectId);
+
         void Delete(IDataObject obj);
 
         /// <summary>
@@ -102,6 +104,11 @@ namespace Ascon.Pilot.SDK
     public interface ISignatureModifier
     {
         ISignatureBuilder Add(Guid id);
+
+        /// <summary>
+        /// An existing request, by its id.
+        /// </summary>
+        ISignatureBuilder Edit(Guid id);
     }
 
     public interface ISignatureBuilder
