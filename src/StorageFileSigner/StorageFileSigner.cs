@@ -283,9 +283,16 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner
                 }
                 catch (Exception e)
                 {
-                    System.Windows.Forms.MessageBox.Show($"{file.Object?.DisplayName}: {e.Message}");
+                    ShowSigningError($"{file.Object?.DisplayName}: {e.Message}");
                 }
             }
+        }
+
+        // The message box is kept out of SignAsync: a method that names a WinForms type fails as a
+        // whole where WinForms cannot load, and signing must not depend on it.
+        private static void ShowSigningError(string message)
+        {
+            System.Windows.Forms.MessageBox.Show(message);
         }
 
         private void VerifySignature(IDataObject signatureFileObject)

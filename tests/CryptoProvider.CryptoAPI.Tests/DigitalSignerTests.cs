@@ -1,7 +1,10 @@
 using Ascon.Pilot.SDK;
 using CryptoProvider.CryptoAPI.Properties;
 using CryptoProvider.CryptoAPI.StorageFileSigner.Tools;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
@@ -16,6 +19,8 @@ using System.Threading.Tasks;
 using Xunit;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 using SignerInfo = System.Security.Cryptography.Pkcs.SignerInfo;
+using Attribute = Org.BouncyCastle.Asn1.Cms.Attribute;
+using ContentInfo = System.Security.Cryptography.Pkcs.ContentInfo;
 
 namespace CryptoProvider.CryptoAPI.Tests
 {
@@ -73,6 +78,9 @@ namespace CryptoProvider.CryptoAPI.Tests
             var result = await Verify(Content, stamped);
             Assert.Equal(CadesType.CadesT, result.CadesType);
             Assert.True(result.IsSignatureValid, result.ErrorMessage);
+
+            var withChain = await Verify(Content, AddTimeStamp(signature, authority, x => x.GetSignature(), keepChain: true));
+            Assert.True(withChain.IsSignatureValid, withChain.ErrorMessage);
 
             var foreign = AddTimeStamp(signature, authority, x => Encoding.UTF8.GetBytes("another signature"));
             var foreignResult = await Verify(Content, foreign);
@@ -139,7 +147,7 @@ namespace CryptoProvider.CryptoAPI.Tests
         /// Adds a time-stamp token over the imprint of the given bytes, as a signature-time-stamp
         /// attribute of the signer.
         /// </summary>
-        private static byte[] AddTimeStamp(byte[] signature, TestCertificate authority, Func<SignerInfo, byte[]> stampedBytes)
+        private static byte[] AddTimeStamp(byte[] signature, TestCertificate authority, Func<SignerInfo, byte[]> stampedBytes, bool keepChain = false)
         {
             var cms = new SignedCms();
             cms.Decode(signature);
@@ -154,6 +162,14 @@ namespace CryptoProvider.CryptoAPI.Tests
             requestGenerator.SetCertReq(true);
             var request = requestGenerator.Generate(TspAlgorithms.Sha256, SHA256.HashData(stampedBytes(signer)));
             var token = generator.Generate(request, BigInteger.One, DateTime.UtcNow);
+            if (keepChain)
+            {
+                // The chain kept in the token's certificate values wins over the system store.
+                var tokenData = token.ToCmsSignedData();
+                var values = new Attribute(PkcsObjectIdentifiers.IdAAEtsCertValues, new DerSet(new DerSequence(authorityCertificate.CertificateStructure)));
+                var tokenSigner = SignerInformation.ReplaceUnsignedAttributes(tokenData.GetSignerInfos().GetSigners().First(), new AttributeTable(new Asn1EncodableVector(values)));
+                token = new TimeStampToken(CmsSignedData.ReplaceSigners(tokenData, new SignerInformationStore(tokenSigner)));
+            }
 
             signer.AddUnsignedAttribute(new AsnEncodedData(PkcsObjectIdentifiers.IdAASignatureTimeStampToken.Id, token.GetEncoded()));
             return cms.Encode();
