@@ -100,7 +100,7 @@ namespace PilotHost
             Attributes["$Title"] = title;
         }
 
-        public Guid Id { get; private set; }
+        public Guid Id { get; }
 
         public Guid ParentId { get; }
 
