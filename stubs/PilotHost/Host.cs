@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 
 namespace PilotHost
@@ -101,7 +102,7 @@ namespace PilotHost
 
         public StorageContext Select(IEnumerable<string> paths)
         {
-            return new StorageContext(Storage.GetStorageObjects(paths.Select(Path.GetFullPath)).ToList());
+            return new StorageContext(Storage.GetStorageObjects(paths).ToList());
         }
 
         public List<MenuItem> ShowMenu(IEnumerable<string> paths)
@@ -135,10 +136,11 @@ namespace PilotHost
         public void ReplaceContent(string path, string text)
         {
             var old = FindObject(path);
-            File.WriteAllText(path, text);
+            var content = Encoding.UTF8.GetBytes(text);
+            File.WriteAllBytes(path, content);
             var changed = old.Clone();
             changed.Files.Clear();
-            changed.Files.Add(new StoredFile(old.DisplayName, File.ReadAllBytes(path)));
+            changed.Files.Add(new StoredFile(old.DisplayName, content));
             SendChange(old, changed);
         }
 
@@ -180,8 +182,8 @@ namespace PilotHost
 
         private DataObject FindObject(string path)
         {
-            var obj = Storage.GetStorageObjects(new[] { path }).First().DataObject;
-            return Storage.GetObject(obj?.Id ?? throw new FileNotFoundException($"{path} is not in the storage folder."));
+            return (DataObject)Storage.GetStorageObjects(new[] { path }).First().DataObject
+                ?? throw new FileNotFoundException($"{path} is not in the storage folder.");
         }
 
         private Dictionary<string, string> ReadFolder()

@@ -177,7 +177,7 @@ namespace CryptoProvider.CryptoAPI.Tests
 
         private static DataObject Find(Host host, string path)
         {
-            return host.Storage.GetObject(host.Storage.GetStorageObjects(new[] { path }).Single().DataObject.Id);
+            return (DataObject)host.Storage.GetStorageObjects(new[] { path }).Single().DataObject;
         }
 
         private static string[] Items(Host host, params string[] paths)
