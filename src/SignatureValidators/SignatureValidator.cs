@@ -33,7 +33,7 @@ namespace CryptoProvider.CryptoAPI.SignatureValidators
 
 	        // First pass ignores revocation, expiry and unknown roots, so it fails only when no
 	        // chain can be assembled at all.
-	        var partialChain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck, VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.AllowUnknownCertificateAuthority }};
+	        using var partialChain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck, VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.AllowUnknownCertificateAuthority }};
 	        var isPartialChain = partialChain.Build(x509Certificate2);
 
 	        var isChain = false;

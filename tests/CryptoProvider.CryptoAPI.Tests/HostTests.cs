@@ -117,7 +117,8 @@ namespace CryptoProvider.CryptoAPI.Tests
             var cms = new SignedCms(new ContentInfo(content), detached: true);
             cms.ComputeSignature(new CmsSigner(ann.Certificate) { IncludeOption = X509IncludeOption.EndCertOnly });
             cms.ComputeSignature(new CmsSigner(bob.Certificate) { IncludeOption = X509IncludeOption.EndCertOnly });
-            var twoSigners = Write("doc.txt_two.sig", Convert.ToBase64String(cms.Encode()));
+            // Base64 wrapped with line feeds alone, as Unix tools write it.
+            var twoSigners = Write("doc.txt_two.sig", Convert.ToBase64String(cms.Encode(), Base64FormattingOptions.InsertLineBreaks).Replace("\r\n", "\n"));
             cms.RemoveSignature(1);
             var pem = Write("doc.txt_pem.sig", new string(PemEncoding.Write("CMS", cms.Encode())));
             var host = new Host(_folder);
@@ -125,7 +126,9 @@ namespace CryptoProvider.CryptoAPI.Tests
 
             var signed = Find(host, document);
             var stored = host.Storage.Objects.Single(x => x.DisplayName.StartsWith("doc.txt_") && x.Files.Single().Requests.Any());
-            var viewModel = new SignatureVerificationViewModel(signed, new IDataObject[] { Find(host, twoSigners), Find(host, pem), stored }, host.Storage, host.Signer);
+            // A signature object with no file gives no row.
+            var noFile = new DataObject(signed.ParentId, ObjectType.File, "doc.txt_none.sig");
+            var viewModel = new SignatureVerificationViewModel(signed, new IDataObject[] { Find(host, twoSigners), noFile, Find(host, pem), stored }, host.Storage, host.Signer);
 
             Assert.Equal(4, viewModel.SignaturesCount);
             Assert.Equal(new[] { true, true, true, false }, viewModel.VerifiedSignatures.Select(x => x.IsImportedSignature));

@@ -30,12 +30,14 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Dialogs
             _signer = signer;
 
             // A signature file with pending signature requests is checked through its snapshot.
-            // Any other file is read as imported bytes. A null file also goes into the else
-            // branch.
+            // Any other file is read as imported bytes. An object with no file gives no row.
             foreach (var signatureFileObject in signatureFileObjects)
             {
                 var file = signatureFileObject.ActualFileSnapshot.Files.FirstOrDefault();
-                if (file != null && file.SignatureRequests.Any())
+                if (file == null)
+                    continue;
+
+                if (file.SignatureRequests.Any())
                 {
                     VerifiedSignatures.Add(new SignatureVerificationItemViewModel(signatureFileObject.ActualFileSnapshot, signatureFileObject.DisplayName));
                 }

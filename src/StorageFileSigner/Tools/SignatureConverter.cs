@@ -25,7 +25,7 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Tools
         {
             // Line breaks are removed so that both the Base64 pattern and the PEM pattern can
             // match across wrapped lines.
-            var base64Sign = Encoding.Default.GetString(bytesBuffer).Replace("\r\n", "");
+            var base64Sign = Encoding.Default.GetString(bytesBuffer).Replace("\r\n", "").Replace("\n", "");
 
             // is signature in PEM format?
             if (PemEndRegex.IsMatch(base64Sign))
