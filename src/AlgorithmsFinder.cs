@@ -71,7 +71,7 @@ namespace CryptoProvider.CryptoAPI
 
                         FindAlgorithms(hProv, oids);
                     }
-                    catch (Exception snah)
+                    catch (Exception)
                     {
                         // continue with next provider.
                     }
@@ -117,7 +117,7 @@ namespace CryptoProvider.CryptoAPI
                     else
                         bContinue = false;
                 }
-                catch (Exception snah)
+                catch (Exception)
                 {
                     // continue
                 }

@@ -74,9 +74,9 @@ namespace CryptoProvider.CryptoAPI
             if (attribute.Values.Count == 0)
                 return null;
 
-            var commentValueAns1 = Asn1Object.FromByteArray(attribute.Values[0].RawData);
+            var commentValueAsn1 = Asn1Object.FromByteArray(attribute.Values[0].RawData);
             // A value of any other ASN.1 type gives null, not an exception.
-            if (commentValueAns1 is DerBmpString comment)
+            if (commentValueAsn1 is DerBmpString comment)
                 return comment.ToString();
 
             return null;

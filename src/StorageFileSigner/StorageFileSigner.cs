@@ -50,7 +50,7 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner
             var startIndex = builder.Count >= 5 ? 5 : 0;
             if (files.Any())
             {
-                var hasAccessToSign = HasAccessToSing(files);
+                var hasAccessToSign = HasAccessToSign(files);
                 builder.AddItem(SIGN_COMMAND_NAME, startIndex).WithIsEnabled(hasAccessToSign).WithHeader(Resources.Sign).WithIcon(StorageIcons.Sign);
                 startIndex++;
                 // Verification is offered only for a single file, because it works on one signed
@@ -231,7 +231,7 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner
             }));
         }
 
-        private bool HasAccessToSing(IReadOnlyCollection<IDataObject> selectedFiles)
+        private bool HasAccessToSign(IReadOnlyCollection<IDataObject> selectedFiles)
         {
             var personId = _repository.GetCurrentPerson().Id;
             // Access is checked on the first file's parent only. Signature objects are created in

@@ -53,11 +53,11 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Tools
             if (start < 0)
                 return null;
 
-            var end = PemEndRegex.Match(pemString).Index - start;
-            if (end < 0)
+            var length = PemEndRegex.Match(pemString).Index - start;
+            if (length < 0)
                 return null;
 
-            var base64 = pemString.Substring(start, end).Trim();
+            var base64 = pemString.Substring(start, length).Trim();
 
             return Encoding.Default.GetBytes(base64);
         }
