@@ -65,7 +65,7 @@ namespace CryptoProvider.CryptoAPI
         {
             var commentOid = new Oid(COMMENT_OID);
             var encodedValue = new DerBmpString(value).GetDerEncoded();
-            var asnEncodedData = new AsnEncodedData(new Oid(COMMENT_OID), encodedValue);
+            var asnEncodedData = new AsnEncodedData(commentOid, encodedValue);
             return new CryptographicAttributeObject(commentOid, new AsnEncodedDataCollection(asnEncodedData));
         }
 
@@ -153,16 +153,15 @@ namespace CryptoProvider.CryptoAPI
         {
             var cadesType = CadesType.CadesB;
 
-            var isCadesT = true;
             // Without unsigned attributes the signature counts as the basic level.
             if (signerInfo.UnsignedAttributes == null)
                 return cadesType;
             
             var hasPolicyId = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID)?.Count > 0;
-            cadesType = (isCadesT && hasPolicyId) ? CadesType.CadesBp : cadesType;
+            cadesType = hasPolicyId ? CadesType.CadesBp : cadesType;
 
             var signatureTimestamps = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
-            var isCadesTSigned = isCadesT && signatureTimestamps != null && signatureTimestamps.Count > 0;
+            var isCadesTSigned = signatureTimestamps != null && signatureTimestamps.Count > 0;
             cadesType = isCadesTSigned ? CadesType.CadesT : cadesType;
 
             var hasCertificateRefs = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertificateRefs);
@@ -184,7 +183,7 @@ namespace CryptoProvider.CryptoAPI
             var hasEscTimestamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsEscTimeStamp)
                 ?.Count > 0;
             var cadesXType1Signed = dataRequiredForFinalVerification && hasEscTimestamp;
-            cadesType = (dataRequiredForFinalVerification && hasEscTimestamp) ? CadesType.CadesXType1 : cadesType;
+            cadesType = cadesXType1Signed ? CadesType.CadesXType1 : cadesType;
 
             var hasAdditionalTimestamps =
                 signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertCrlTimestamp)?.Count > 0;

@@ -20,7 +20,7 @@ namespace CryptoProvider.CryptoAPI.Certificates
 
             var validator = new PkixCertPathValidator();
 
-            PkixCertPathValidatorResult result = validator.Validate(certPath, parameters);
+            validator.Validate(certPath, parameters);
             message = string.Empty;
             return true;
         }

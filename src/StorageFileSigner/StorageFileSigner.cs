@@ -214,7 +214,7 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner
             var displayedNames = names.Take(5).ToList();
             var moreFilesCount = names.Count - displayedNames.Count;
 
-            if (names.Count - displayedNames.Count > 0)
+            if (moreFilesCount > 0)
             {
                 displayedNames.Add(string.Format(Resources.MoreFilesInfo, moreFilesCount));
             }

@@ -100,7 +100,7 @@ namespace CryptoProvider.CryptoAPI.StorageFileSigner.Tools
 
         private static bool IsSelfSigned(X509Certificate cert)
         {
-            return cert.SubjectDN.Equivalent((cert.IssuerDN));
+            return cert.SubjectDN.Equivalent(cert.IssuerDN);
         }
     }
 }
